@@ -46,7 +46,7 @@ namespace Kairo
         const int HotkeyId = 1101;
         const int NextKeyId = 1102;
         const int ColorKeyId = 1103;
-        const string VcrHome = "https://www.vcrdb.net/";
+        static readonly string VcrHome = System.Configuration.ConfigurationManager.AppSettings["VcrdbAddress"];
         const uint NoRepeat = 0x4000;
         /// <summary>
         /// Modifier mask shared by the next-profile (P) and colour-restore (C) hotkeys; it contains
@@ -895,7 +895,7 @@ namespace Kairo
                 client.DefaultRequestHeaders.UserAgent.ParseAdd("Kairo/2.0");
                 try
                 {
-                    using (HttpResponseMessage response = await client.GetAsync("https://www.vcrdb.net/crosshair/" + id, activeLookup.Token))
+                    using (HttpResponseMessage response = await client.GetAsync(VcrHome + "crosshair/" + id, activeLookup.Token))
                     {
                         response.EnsureSuccessStatusCode();
                         string html = await response.Content.ReadAsStringAsync();
