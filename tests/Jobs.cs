@@ -16,7 +16,7 @@ namespace Kairo.Tests
     [TestFixture, Order(2)]
     public class Jobs
     {
-        static string Prefs { get { return Path.Combine(Data, "studio.json"); } }
+        internal static string Prefs { get { return Path.Combine(Data, "studio.json"); } }
 
         [Test, Order(1)]
         public void ASecondLaunchRestoresTheRunningWindow()
@@ -81,7 +81,7 @@ namespace Kairo.Tests
             Assert.That(Desktop(), Is.EqualTo(before));
         }
 
-        internal static float[] Desktop() { return (float[])Program.GetType("Kairo.DesktopColors").GetMethod("Read", Any).Invoke(null, null); }
+        static float[] Desktop() { return (float[])Program.GetType("Kairo.DesktopColors").GetMethod("Read", Any).Invoke(null, null); }
 
         [Test, Order(7)]
         public void TheDashboardShowsStatsWhileItIsOpen()
@@ -193,7 +193,7 @@ namespace Kairo.Tests
             Eval("draft.profiles[0].name = 'Last words'");
             OnUi(() => { Window.Close(); return 0; });
             Assert.That(Ui.Join(15000), Is.True, "Main returns");
-            Assert.That(File.ReadAllText(Path.Combine(Data, "studio.json")), Does.Contain("Last words"));
+            Assert.That(File.ReadAllText(Jobs.Prefs), Does.Contain("Last words"));
         }
     }
 }

@@ -33,7 +33,6 @@ namespace Kairo.Tests
 
         [DllImport("libwindows.so")] internal static extern bool RegisterHotKey(IntPtr handle, int id, uint modifiers, uint vk);
         [DllImport("libwindows.so")] internal static extern bool UnregisterHotKey(IntPtr handle, int id);
-        [DllImport("libwindows.so")] internal static extern bool MagSetFullscreenColorEffect(float[] values);
 
         [OneTimeSetUp]
         public void Start()
@@ -46,7 +45,7 @@ namespace Kairo.Tests
             vcrdb.StandardOutput.ReadLine();
             Ui = Launch();
             Window = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "ApplicationWindow"), 60);
-            Until(() => Core() != null && Eval("typeof draft === 'object' && draft !== null") is bool && (bool)Eval("!!draft"), 60);
+            Until(() => Core() != null && true.Equals(Eval("typeof draft === 'object' && draft !== null")), 60);
             Eval(@"window.received = []; chrome.webview.addEventListener('message', function (e) { received.push(e.data); });
                 window.reply = function (type) { var start = Date.now(); return new Promise(function (resolve, reject) { (function wait() {
                   var m = received.filter(function (x) { return x.type === type; })[0];
