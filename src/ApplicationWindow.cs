@@ -739,10 +739,11 @@ namespace Kairo
                         Point point = PointToClient(new Point(x, y));
                         int column = point.X < 5 ? -1 : point.X < ClientSize.Width - 5 ? 0 : 1;
                         int row = point.Y < 5 ? -1 : point.Y < ClientSize.Height - 5 ? 0 : 1;
-                        // A 5 px band around the edge maps to resize codes: top row gives 13 +
-                        // column (12, 13, 14), bottom row 16 + column (15, 16, 17), left side 10
-                        // and right side 11; the interior uses the default hit test.
-                        if (column != 0 || row != 0) m.Result = new IntPtr(row == -1 ? 13 + column : row == 1 ? 16 + column : column < 0 ? 10 : 11);
+                        // A 5 px band around the edge maps to resize codes: the top row gives 12
+                        // in the middle, 13 at the left and 14 at the right, the bottom row 15, 16
+                        // and 17, the left side 10 and the right side 11; the interior uses the
+                        // default hit test.
+                        if (column != 0 || row != 0) m.Result = new IntPtr(row != 0 ? (row == -1 ? 12 : 15) + (column < 0 ? 1 : column * 2) : column < 0 ? 10 : 11);
                         else base.WndProc(ref m);
                     }
                     else base.WndProc(ref m);
@@ -882,8 +883,9 @@ namespace Kairo
 
         async void ReadCrosshairLink(string id, int token)
         {
-            // The ID must be 1 to 10 digits and is then placed in the page URL.
-            if (!Regex.IsMatch(id, @"\A[0-9]{1,10}\z")) throw new ArgumentException("Invalid VCRDB ID.");
+            // The ID must be 1 to 10 digits and is then placed in the page URL. An exception here
+            // would not reach the caller's catch, so the notice is posted as that catch would.
+            if (!Regex.IsMatch(id, @"\A[0-9]{1,10}\z")) { Post(new { type = "notice", text = "Invalid VCRDB ID.", problem = true }); return; }
             CancelLookup();
             // The 10 s limit covers the request and its cancellation token.
             CancellationTokenSource activeLookup = new CancellationTokenSource(TimeSpan.FromSeconds(10));

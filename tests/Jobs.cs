@@ -5,6 +5,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -142,6 +143,8 @@ namespace Kairo.Tests
         [Test, Order(11)]
         public void TheWindowButtonsMinimizeAndMaximize()
         {
+            // The 5 px border resizes: top 12, top-left 13, bottom 15, bottom-left 16.
+            Assert.That(new[] { HitTest(50, 1), HitTest(1, 1), HitTest(50, -2), HitTest(1, -2) }, Is.EqualTo(new[] { 12, 13, 15, 16 }));
             // Mono reports a maximized window as Normal, so the maximized size is checked.
             Act("$('maximize').click()", "win");
             Assert.That(Until(() => OnUi(() => Window.Width >= Screen.PrimaryScreen.WorkingArea.Width)), Is.True);
@@ -150,12 +153,24 @@ namespace Kairo.Tests
             OnUi(() => Window.WindowState = FormWindowState.Normal);
         }
 
+        static int HitTest(int x, int y)
+        {
+            return OnUi(() =>
+            {
+                Point point = Window.PointToScreen(new Point(x, y < 0 ? Window.ClientSize.Height + y : y));
+                object[] message = { Message.Create(Window.Handle, 0x0084, IntPtr.Zero, new IntPtr(point.Y << 16 | point.X & 0xFFFF)) };
+                typeof(Form).GetMethod("WndProc", Any).Invoke(Window, message);
+                return ((Message)message[0]).Result.ToInt32();
+            });
+        }
+
         [Test, Order(12)]
         public void AVcrdbCrosshairBecomesAProfile()
         {
             Dictionary<string, object> result = Act("$('vcr-id').value = '1001'; $('vcr-read').click()", "vcr-result");
             Assert.That(result["name"], Is.EqualTo("Tiny Dot"));
             Assert.That(Until(() => Eval("profile().name")), Is.EqualTo("Tiny Dot"));
+            Assert.That(Post(new { type = "vcr-read", id = "12a", token = 1 }, "notice")["text"], Is.EqualTo("Invalid VCRDB ID."));
         }
 
         [Test, Order(13)]
