@@ -275,11 +275,10 @@ namespace Kairo
             get
             {
                 CreateParams p = base.CreateParams;
-                // These extended style bits are the same values LayerOverlay names WsToolWindow,
-                // WsNoActivate, WsTransparent and WsLayered. Like the overlay, this form is
-                // layered, does not activate, and lets mouse input pass through.
-                p.ExStyle |= 0x00000080 | 0x08000000 | 0x00000020
-                    | 0x00080000;
+                // Like the overlay, this form is layered, does not activate, and lets mouse input
+                // pass through.
+                p.ExStyle |= LayerOverlay.WsToolWindow | LayerOverlay.WsNoActivate
+                    | LayerOverlay.WsTransparent | LayerOverlay.WsLayered;
                 return p;
             }
         }
@@ -338,10 +337,10 @@ namespace Kairo
         /// Passed as SetWindowPos's insert-after handle to keep the overlay in the topmost band.
         /// </summary>
         private static readonly IntPtr Topmost = new IntPtr(-1);
-        private const int WsLayered = 0x00080000;
-        private const int WsNoActivate = 0x08000000;
-        private const int WsTransparent = 0x00000020;
-        private const int WsToolWindow = 0x00000080;
+        internal const int WsLayered = 0x00080000;
+        internal const int WsNoActivate = 0x08000000;
+        internal const int WsTransparent = 0x00000020;
+        internal const int WsToolWindow = 0x00000080;
         private const int WsTopmost = 0x00000008;
 
         /// <summary>
