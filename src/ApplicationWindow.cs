@@ -53,7 +53,7 @@ namespace Kairo
         /// the NoRepeat bit, since 0x4003 includes 0x4000.
         /// </summary>
         const uint NextModifiers = 0x4003;
-        const int WmGetMinMaxInfo = 0x0024, WmDisplayChange = 0x007E, WmNcCalcSize = 0x0083, WmNcHitTest = 0x0084, WmDpiChanged = 0x02E0;
+        internal const int WmGetMinMaxInfo = 0x0024, WmDisplayChange = 0x007E, WmNcCalcSize = 0x0083, WmNcHitTest = 0x0084, WmDpiChanged = 0x02E0;
 
         readonly string prefsFile = Path.Combine(Program.Home, "studio.json");
         /// <summary>

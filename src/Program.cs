@@ -294,12 +294,12 @@ namespace Kairo
                 m.Result = new IntPtr(3);
                 return;
             }
-            if (m.Msg == 0x0084)
+            if (m.Msg == ApplicationWindow.WmNcHitTest)
             {
                 m.Result = new IntPtr(-1);
                 return;
             }
-            if (m.Msg == 0x02E0)
+            if (m.Msg == ApplicationWindow.WmDpiChanged)
             {
                 m.Result = IntPtr.Zero;
                 return;
@@ -593,12 +593,12 @@ namespace Kairo
                 m.Result = new IntPtr(3);
                 return;
             }
-            if (m.Msg == 0x0084)
+            if (m.Msg == ApplicationWindow.WmNcHitTest)
             {
                 m.Result = new IntPtr(-1);
                 return;
             }
-            if (m.Msg == 0x02E0)
+            if (m.Msg == ApplicationWindow.WmDpiChanged)
             {
                 m.Result = IntPtr.Zero;
                 return;
