@@ -418,8 +418,8 @@ namespace Kairo
                     int n = Number(message, "n", 1, 256);
                     // Decoding and premultiplying happen before any field changes, so a bad
                     // payload throws and leaves side and pixels as they were.
-                    byte[] rgba = LayerOverlay.Premultiply(Convert.FromBase64String(Str(message, "rgba")), n);
-                    dx = Number(message, "x", -500, 500); dy = Number(message, "y", -500, 500); side = n; pixels = rgba; device = Str(message, "device");
+                    byte[] premultiplied = LayerOverlay.Premultiply(Convert.FromBase64String(Str(message, "rgba")), n);
+                    dx = Number(message, "x", -500, 500); dy = Number(message, "y", -500, 500); side = n; pixels = premultiplied; device = Str(message, "device");
                     // Only a visible overlay is redrawn; otherwise the new bitmap waits for the
                     // next SetOverlay.
                     if (overlayOn) Present();
@@ -691,9 +691,9 @@ namespace Kairo
                 case WmGetMinMaxInfo:
                     base.WndProc(ref m);
                     Screen monitor = Screen.FromHandle(Handle); Rectangle work = monitor.WorkingArea;
-                    MaxInfo size = (MaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MaxInfo));
-                    size.Position = new Point(work.Left - monitor.Bounds.Left, work.Top - monitor.Bounds.Top);
-                    size.Maximum = new Point(work.Width, work.Height); Marshal.StructureToPtr(size, m.LParam, false);
+                    MaxInfo info = (MaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MaxInfo));
+                    info.Position = new Point(work.Left - monitor.Bounds.Left, work.Top - monitor.Bounds.Top);
+                    info.Maximum = new Point(work.Width, work.Height); Marshal.StructureToPtr(info, m.LParam, false);
                     return;
                 case WmDisplayChange:
                     // Live colours are turned off right away; the display list and overlay are
