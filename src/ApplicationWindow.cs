@@ -710,7 +710,7 @@ namespace Kairo
                         NativeRect requested = (NativeRect)Marshal.PtrToStructure(m.LParam, typeof(NativeRect));
                         Rectangle current = Rectangle.FromLTRB(requested.Left, requested.Top, requested.Right, requested.Bottom);
                         Rectangle clamped = Rectangle.Intersect(current, Screen.FromRectangle(current).WorkingArea);
-                        if (!clamped.IsEmpty) { NativeRect result = new NativeRect { Left = clamped.Left, Top = clamped.Top, Right = clamped.Right, Bottom = clamped.Bottom }; Marshal.StructureToPtr(result, m.LParam, false); }
+                        if (!clamped.IsEmpty) Marshal.StructureToPtr(new NativeRect { Left = clamped.Left, Top = clamped.Top, Right = clamped.Right, Bottom = clamped.Bottom }, m.LParam, false);
                     }
                     // Returning zero without shrinking the rectangle makes the client area cover
                     // the whole window, so no standard frame is drawn.
@@ -954,6 +954,6 @@ namespace Kairo
         /// Display names follow the Displays order ("Display 1" is the primary); ids are device
         /// names, which the page sends back as device in bitmap messages.
         /// </summary>
-        static object[] ScreenList() { return Displays.Select((s, i) => (object)new { id = s.DeviceName, name = "Display " + (i + 1), primary = s.Primary, w = s.Bounds.Width, h = s.Bounds.Height, hz = GetHz(s) }).ToArray(); }
+        static object[] ScreenList() { return Displays.Select((s, i) => new { id = s.DeviceName, name = "Display " + (i + 1), primary = s.Primary, w = s.Bounds.Width, h = s.Bounds.Height, hz = GetHz(s) }).ToArray(); }
     }
 }

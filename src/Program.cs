@@ -713,7 +713,7 @@ namespace Kairo
             byte[] data,
             bool backup)
         {
-            string temporary = name + "." + System.Guid.NewGuid()
+            string temporary = name + "." + Guid.NewGuid()
                 .ToString("N") + ".tmp";
             try
             {
